@@ -2,7 +2,6 @@ using System.Configuration;
 using System.Linq;
 using System.Web.Security;
 using Microsoft.Xrm.Client;
-using Microsoft.Xrm.Client.Configuration;
 using Microsoft.Xrm.Client.Services;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;

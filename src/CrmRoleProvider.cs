@@ -206,6 +206,40 @@ namespace Applications.Framework.Web.Providers
         {
             return x.GetAttributeValue<string>(UserNameField);
         }
+        private EntityCollection RetrieveByName(string entityName, string nameField, string name)
+        {
+            var filter = new FilterExpression(LogicalOperator.And);
+            filter.AddCondition(new ConditionExpression(nameField, ConditionOperator.Equal, name));
+            filter.AddCondition(new ConditionExpression(ApplicationNameField, ConditionOperator.Equal, ApplicationName));
+            return CrmCommon.RetrieveByFilter(entityName, filter, Connection, true);
+        }
+        public override string[] GetUsersInRole(string roleName)
+        {
+            // The users of every record that carries the role name for this application are
+            // gathered, so an unknown role gives an empty list.
+            var roles = RetrieveByName(EntityName, RoleNameField, roleName);
+            return roles.Entities
+                .SelectMany(x => CrmCommon.RetrieveRelated(x, UserRelationshipName, UserEntityName, Connection).Entities)
+                .Select(GetUserList).Distinct().ToArray();
+        }
+        public override string[] GetRolesForUser(string username)
+        {
+            var users = RetrieveByName(UserEntityName, UserNameField, username);
+            return users.Entities
+                .SelectMany(x => CrmCommon.RetrieveRelated(x, UserRelationshipName, EntityName, Connection).Entities)
+                .Select(GetRoleName).Distinct().ToArray();
+        }
+        public override bool IsUserInRole(string username, string roleName)
+        {
+            return FindUsersInRole(roleName, username).Length > 0;
+        }
+        public override string[] FindUsersInRole(string roleName, string usernameToMatch)
+        {
+            // User names are matched as FindUsersByName matches them.
+            var users = RetrieveByName(UserEntityName, UserNameField, usernameToMatch);
+            var usersInRole = GetUsersInRole(roleName);
+            return users.Entities.Select(GetUserName).Where(usersInRole.Contains).ToArray();
+        }
         #endregion
     }
 
