@@ -11,12 +11,18 @@ namespace Applications.Framework.Web.Providers
     // The calls to the CRM organization that both providers share.
     public static class CrmCommon
     {
-        public static EntityCollection RetrieveByFilter(string EntityName, FilterExpression Filter, CrmConnection Connection, bool AllColumns)
+        // A page size of zero asks for every record; TotalRecordCount counts them all either way.
+        public static EntityCollection RetrieveByFilter(string EntityName, FilterExpression Filter, CrmConnection Connection, bool AllColumns, int PageIndex = 0, int PageSize = 0)
         {
             QueryExpression query = new QueryExpression(EntityName);
             query.ColumnSet = new ColumnSet(AllColumns);
             query.Criteria = Filter;
             query.PageInfo.ReturnTotalRecordCount = true;
+            if (PageSize > 0)
+            {
+                query.PageInfo.PageNumber = PageIndex + 1;
+                query.PageInfo.Count = PageSize;
+            }
             return new OrganizationService(Connection).RetrieveMultiple(query);
         }
 

@@ -102,8 +102,8 @@ namespace Applications.Framework.Web.Providers
                     entity.GetAttributeValue<string>(UserNameField),
                     entity.Id, //Provider Key
                     entity.GetAttributeValue<string>(EmailField),
-                    entity.GetAttributeValue<string>(PasswordQuestionField),//Two options here. This method is lacking a PasswordAnswer argument.
-                    entity.GetAttributeValue<string>(PasswordAnswerField),//Setting Comment to password answer.
+                    entity.GetAttributeValue<string>(PasswordQuestionField),//This method is lacking a PasswordAnswer argument.
+                    "",//Comment. The password answer stays in the record.
                     entity.GetAttributeValue<bool>(IsApprovedField),
                     entity.GetAttributeValue<bool>(IsLockedoutField),
                     entity.GetAttributeValue<DateTime>("createdon"),//CreationDate
@@ -196,6 +196,7 @@ namespace Applications.Framework.Web.Providers
 
                 // Checking dupliacate user.
                 filter.AddCondition(new ConditionExpression(UserNameField, ConditionOperator.Equal, username));
+                filter.AddCondition(new ConditionExpression(ApplicationNameField, ConditionOperator.Equal, ApplicationName));
                 EntityCollection entities = CrmCommon.RetrieveByFilter(EntityName, filter, Connection, true);
 
                 Guid NewUserId = Guid.Empty;
@@ -242,7 +243,7 @@ namespace Applications.Framework.Web.Providers
                     "",
                     isApproved,
                     entity.GetAttributeValue<bool>(IsLockedoutField),
-                    entity.GetAttributeValue<DateTime>("createdon"),//CreationDate
+                    DateTime.Now,//CreationDate
                     entity.GetAttributeValue<DateTime>(LastLoginDateField),
                     entity.GetAttributeValue<DateTime>(LastActivityDateField),
                     entity.GetAttributeValue<DateTime>(LastPasswordChangeDateField),
@@ -284,10 +285,10 @@ namespace Applications.Framework.Web.Providers
         public override MembershipUserCollection FindUsersByEmail(string emailToMatch, int pageIndex, int pageSize, out int totalRecords)
         {
             FilterExpression filter = new FilterExpression(LogicalOperator.And);
-            filter.AddCondition(new ConditionExpression(EmailField, ConditionOperator.Equal, emailToMatch));
+            filter.AddCondition(new ConditionExpression(EmailField, ConditionOperator.Like, emailToMatch));
             filter.AddCondition(new ConditionExpression(ApplicationNameField, ConditionOperator.Equal, ApplicationName));
 
-            EntityCollection col = CrmCommon.RetrieveByFilter(EntityName, filter, Connection, true);
+            EntityCollection col = CrmCommon.RetrieveByFilter(EntityName, filter, Connection, true, pageIndex, pageSize);
             totalRecords = col.TotalRecordCount;
 
             return ConvertToMembershipUserCollection(col);
@@ -296,10 +297,10 @@ namespace Applications.Framework.Web.Providers
         public override MembershipUserCollection FindUsersByName(string usernameToMatch, int pageIndex, int pageSize, out int totalRecords)
         {
             FilterExpression filter = new FilterExpression(LogicalOperator.And);
-            filter.AddCondition(new ConditionExpression(UserNameField, ConditionOperator.Equal, usernameToMatch));
+            filter.AddCondition(new ConditionExpression(UserNameField, ConditionOperator.Like, usernameToMatch));
             filter.AddCondition(new ConditionExpression(ApplicationNameField, ConditionOperator.Equal, ApplicationName));
 
-            EntityCollection col = CrmCommon.RetrieveByFilter(EntityName, filter, Connection, true);
+            EntityCollection col = CrmCommon.RetrieveByFilter(EntityName, filter, Connection, true, pageIndex, pageSize);
             totalRecords = col.TotalRecordCount;
 
             return ConvertToMembershipUserCollection(col);
@@ -310,7 +311,7 @@ namespace Applications.Framework.Web.Providers
             FilterExpression filter = new FilterExpression(LogicalOperator.And);
             filter.AddCondition(new ConditionExpression(ApplicationNameField, ConditionOperator.Equal, ApplicationName));
 
-            EntityCollection col = CrmCommon.RetrieveByFilter(EntityName, filter, Connection, true);
+            EntityCollection col = CrmCommon.RetrieveByFilter(EntityName, filter, Connection, true, pageIndex, pageSize);
             totalRecords = col.TotalRecordCount;
 
             return ConvertToMembershipUserCollection(col);
@@ -323,12 +324,13 @@ namespace Applications.Framework.Web.Providers
 
         public override string GetPassword(string username, string answer)
         {
+            if (!EnablePasswordRetrieval) throw new NotSupportedException("Password retrieval is not enabled.");
             Entity entity = RetrieveMemberBy(UserNameField, username);
 
             if (entity != null)
             {
                 //Check to be sure the password answer is valid.
-                if (entity.GetAttributeValue<string>(PasswordAnswerField).Equals(answer, StringComparison.InvariantCultureIgnoreCase))
+                if (entity.GetAttributeValue<string>(PasswordAnswerField)?.Equals(answer, StringComparison.InvariantCultureIgnoreCase) == true)
                 {
                     return entity.GetAttributeValue<string>(PasswordField);
                 }
@@ -381,14 +383,15 @@ namespace Applications.Framework.Web.Providers
 
         public override string ResetPassword(string username, string answer)
         {
+            if (!EnablePasswordReset) throw new NotSupportedException("Password reset is not enabled.");
             Entity entity = RetrieveMemberBy(UserNameField, username);
             if (entity != null)
             {
                 //Check to be sure the password answer is valid.
-                if (entity.GetAttributeValue<string>(PasswordAnswerField).Equals(answer, StringComparison.InvariantCultureIgnoreCase))
+                if (entity.GetAttributeValue<string>(PasswordAnswerField)?.Equals(answer, StringComparison.InvariantCultureIgnoreCase) == true)
                 {
-                    //Generates a random newpasswprd.
-                    string newpassword = Guid.NewGuid().ToString().Replace("-", "").Replace("{", "").Replace("}", "").Substring(0, MinRequiredPasswordLength);
+                    //Generates a random newpasswprd of at least seven characters.
+                    string newpassword = Membership.GeneratePassword(Math.Max(MinRequiredPasswordLength, 7), MinRequiredNonAlphanumericCharacters);
                     entity.SetAttributeValue<string>(PasswordField, newpassword);
                     entity.SetAttributeValue<DateTime>(LastActivityDateField, DateTime.Now);
                     entity.SetAttributeValue<DateTime>(LastPasswordChangeDateField, DateTime.Now);
@@ -425,6 +428,7 @@ namespace Applications.Framework.Web.Providers
                     entity.SetAttributeValue<string>(UserNameField, user.UserName);
                     entity.SetAttributeValue<string>(EmailField, user.Email);
                     entity.SetAttributeValue<string>(PasswordQuestionField, user.PasswordQuestion);
+                    entity.SetAttributeValue<bool>(IsApprovedField, user.IsApproved);
                     entity.SetAttributeValue<DateTime>(LastActivityDateField, DateTime.Now);
 
                     CrmCommon.UpdateEntity(entity, Connection);
@@ -437,7 +441,8 @@ namespace Applications.Framework.Web.Providers
             Entity entity = RetrieveMemberBy(UserNameField, username);
             if (entity != null)
             {
-                if (entity.GetAttributeValue<string>(PasswordField).Equals(password, StringComparison.InvariantCulture))
+                if (entity.GetAttributeValue<bool>(IsApprovedField) && !entity.GetAttributeValue<bool>(IsLockedoutField)
+                    && entity.GetAttributeValue<string>(PasswordField).Equals(password, StringComparison.InvariantCulture))
                 {
                     DateTime now = DateTime.Now;
                     entity.SetAttributeValue<DateTime>(LastLoginDateField, now);

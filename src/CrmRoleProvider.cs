@@ -235,7 +235,7 @@ namespace Applications.Framework.Web.Providers
         }
         public override string[] FindUsersInRole(string roleName, string usernameToMatch)
         {
-            // User names are matched as FindUsersByName matches them.
+            // User names are matched whole, as GetUser matches them.
             var users = RetrieveByName(UserEntityName, UserNameField, usernameToMatch);
             var usersInRole = GetUsersInRole(roleName);
             return users.Entities.Select(GetUserName).Where(usersInRole.Contains).ToArray();

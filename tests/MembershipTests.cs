@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Linq;
 using System.Web.Configuration;
 using System.Web.Security;
@@ -25,6 +26,16 @@ namespace Tests
             return user;
         }
 
+        // Runs action with one parameter of the membership provider's configuration set to value.
+        internal static void WithSetting(string name, string value, Action action)
+        {
+            ProviderSettings settings = ((MembershipSection)WebConfigurationManager.GetSection("system.web/membership")).Providers["CrmMembershipProvider"];
+            string old = settings.Parameters[name];
+            settings.Parameters[name] = value;
+            try { action(); }
+            finally { settings.Parameters[name] = old; }
+        }
+
         [Fact]
         public void CreateUserStoresTheUserOnceByName()
         {
@@ -37,16 +48,24 @@ namespace Tests
             Assert.Equal(created.ProviderUserKey, stored.ProviderUserKey);
             Assert.Equal("create@example.com", stored.Email);
             Assert.Equal("color", stored.PasswordQuestion);
+            Assert.Equal("", stored.Comment);
         }
 
         [Fact]
-        public void ValidateUserTakesOnlyTheRightPasswordOfAKnownUser()
+        public void ValidateUserTakesOnlyTheRightPasswordOfAnApprovedUnlockedUser()
         {
             NewUser("login");
+            MembershipCreateStatus status;
+            Membership.CreateUser("login-unapproved", "password1", "unapproved@example.com", "color", "blue", false, out status);
+            Entity locked = new Entity("appl_webmembership", (Guid)NewUser("login-locked").ProviderUserKey);
+            locked["appl_islockedout"] = true;
+            Organization().Update(locked);
 
             Assert.True(Membership.ValidateUser("login", "password1"));
             Assert.False(Membership.ValidateUser("login", "password2"));
             Assert.False(Membership.ValidateUser("login-unknown", "password1"));
+            Assert.False(Membership.ValidateUser("login-unapproved", "password1"));
+            Assert.False(Membership.ValidateUser("login-locked", "password1"));
         }
 
         [Fact]
@@ -99,6 +118,11 @@ namespace Tests
             MembershipUserCollection all = Membership.GetAllUsers(0, int.MaxValue, out total);
             Assert.Equal(all.Count, total);
             Assert.NotNull(all["find"]);
+            foreach (string name in new[] { "page1", "page2", "page3" }) Membership.CreateUser(name, "password1", "page@example.com");
+            MembershipUserCollection first = Membership.FindUsersByEmail("page@example.com", 0, 2, out total);
+            MembershipUserCollection second = Membership.FindUsersByEmail("page@example.com", 1, 2, out total);
+            Assert.Equal(3, total);
+            Assert.Equal(new[] { "page1", "page2", "page3" }, first.Cast<MembershipUser>().Concat(second.Cast<MembershipUser>()).Select(u => u.UserName).OrderBy(n => n));
         }
 
         [Fact]
@@ -108,6 +132,9 @@ namespace Tests
 
             Assert.Equal("password1", Membership.Provider.GetPassword("retrieve", "BLUE"));
             Assert.Equal("", Membership.Provider.GetPassword("retrieve", "red"));
+            Membership.CreateUser("retrieve-none", "password1", "retrieve-none@example.com");
+            Assert.Equal("", Membership.Provider.GetPassword("retrieve-none", "blue"));
+            WithSetting("enablePasswordRetrieval", "false", () => Assert.Throws<NotSupportedException>(() => Membership.Provider.GetPassword("retrieve", "blue")));
         }
 
         [Fact]
@@ -121,6 +148,10 @@ namespace Tests
             Assert.Equal(Membership.MinRequiredPasswordLength, password.Length);
             Assert.True(Membership.ValidateUser("reset", password));
             Assert.False(Membership.ValidateUser("reset", "password1"));
+            WithSetting("minRequiredPasswordLength", null, () => Assert.Equal(7, Membership.Provider.ResetPassword("reset", "blue").Length));
+            WithSetting("enablePasswordReset", "false", () => Assert.Throws<NotSupportedException>(() => Membership.Provider.ResetPassword("reset", "blue")));
+            Membership.CreateUser("reset-none", "password1", "reset-none@example.com");
+            Assert.Equal("", Membership.Provider.ResetPassword("reset-none", "blue"));
         }
 
         [Fact]
@@ -137,14 +168,16 @@ namespace Tests
         }
 
         [Fact]
-        public void UpdateUserStoresTheEmail()
+        public void UpdateUserStoresTheEmailAndApproval()
         {
             MembershipUser user = NewUser("update");
             user.Email = "changed@example.com";
+            user.IsApproved = false;
 
             Membership.UpdateUser(user);
 
             Assert.Equal("changed@example.com", Membership.GetUser("update").Email);
+            Assert.False(Membership.GetUser("update").IsApproved);
         }
 
         [Fact]

@@ -105,6 +105,7 @@ namespace Tests
             Roles.AddUsersToRoles(new[] { "foreign", "native" }, new[] { "foreign-role", "native-role" });
             Assert.Equal(new[] { "native" }, Roles.GetUsersInRole("native-role"));
             Assert.Equal(new[] { "native-role" }, Roles.GetRolesForUser("native"));
+            MembershipTests.NewUser("foreign");
         }
 
         private static string[] Sorted(string[] names)

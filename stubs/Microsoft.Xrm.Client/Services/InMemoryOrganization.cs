@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
+using System.Text.RegularExpressions;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 
@@ -91,29 +92,40 @@ namespace Microsoft.Xrm.Client.Services
             }
         }
 
-        // Only what the callers ask for: And-ed Equal and In conditions, strings compared ignoring case as CRM does.
+        // Only what the callers ask for: And-ed Equal, In and Like conditions, strings compared ignoring case as
+        // CRM does, and a page of PageInfo.Count records when it is set.
         public EntityCollection RetrieveMultiple(QueryExpression query, HashSet<Guid> among)
         {
             FilterExpression criteria = query.Criteria;
             if (criteria.FilterOperator != LogicalOperator.And || criteria.Filters.Count > 0
-                || criteria.Conditions.Any(c => c.Operator != ConditionOperator.Equal && c.Operator != ConditionOperator.In))
+                || criteria.Conditions.Any(c => c.Operator != ConditionOperator.Equal && c.Operator != ConditionOperator.In && c.Operator != ConditionOperator.Like))
             {
-                throw new NotSupportedException("The in-memory organization takes only And-ed Equal and In conditions.");
+                throw new NotSupportedException("The in-memory organization takes only And-ed Equal, In and Like conditions.");
             }
             lock (records)
             {
-                EntityCollection found = new EntityCollection(records.Values
+                List<Entity> matched = records.Values
                     .Where(r => r.LogicalName == query.EntityName && (among == null || among.Contains(r.Id)))
-                    .Where(r => criteria.Conditions.All(c => c.Values.Any(v => Same(r.Contains(c.AttributeName) ? r[c.AttributeName] : null, v))))
-                    .Select(r => Copy(r, query.ColumnSet)).ToList());
+                    .Where(r => criteria.Conditions.All(c => c.Values.Any(v => Same(r.Contains(c.AttributeName) ? r[c.AttributeName] : null, v, c.Operator))))
+                    .ToList();
+                PagingInfo page = query.PageInfo;
+                IEnumerable<Entity> returned = page.Count <= 0 ? matched
+                    : matched.Skip((int)Math.Min(int.MaxValue, (page.PageNumber - 1L) * page.Count)).Take(page.Count);
+                EntityCollection found = new EntityCollection(returned.Select(r => Copy(r, query.ColumnSet)).ToList());
                 found.EntityName = query.EntityName;
-                found.TotalRecordCount = query.PageInfo.ReturnTotalRecordCount ? found.Entities.Count : -1;
+                found.TotalRecordCount = page.ReturnTotalRecordCount ? matched.Count : -1;
                 return found;
             }
         }
 
-        private static bool Same(object stored, object wanted)
+        // Like takes SQL's wildcards: % for any run of characters, _ for one.
+        private static bool Same(object stored, object wanted, ConditionOperator how)
         {
+            if (how == ConditionOperator.Like)
+            {
+                string pattern = "^" + Regex.Escape((string)wanted).Replace("%", ".*").Replace("_", ".") + "$";
+                return stored is string && Regex.IsMatch((string)stored, pattern, RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            }
             if (stored is string && wanted is string) return string.Equals((string)stored, (string)wanted, StringComparison.OrdinalIgnoreCase);
             return Equals(stored, wanted);
         }
