@@ -42,8 +42,8 @@ namespace Applications.Framework.Web.Providers
                 // provider's "connectionStringName" parameter.
                 if (string.IsNullOrEmpty(CrmConnectionString))
                 {
-                    string q = Settings.Parameters["connectionStringName"];
-                    CrmConnectionString = WebConfigurationManager.ConnectionStrings[q].ConnectionString;
+                    string connectionStringName = Settings.Parameters["connectionStringName"];
+                    CrmConnectionString = WebConfigurationManager.ConnectionStrings[connectionStringName].ConnectionString;
                 }
                 Connection = CrmConnection.Parse(CrmConnectionString);
                 Connection.ServiceConfigurationInstanceMode = ServiceConfigurationInstanceMode.PerInstance;
@@ -89,15 +89,15 @@ namespace Applications.Framework.Web.Providers
         {
             // Both lookups are scoped to ApplicationName, so users and roles of other applications
             // sharing these entities are never touched.
-            var uf = new FilterExpression(LogicalOperator.And);
-            uf.AddCondition(new ConditionExpression(UserNameField, ConditionOperator.In, usernames));
-            uf.AddCondition(new ConditionExpression(ApplicationNameField, ConditionOperator.Equal, ApplicationName));
-            var users = CrmCommon.RetrieveByFilter(UserEntityName, uf, Connection, true);
+            var userFilter = new FilterExpression(LogicalOperator.And);
+            userFilter.AddCondition(new ConditionExpression(UserNameField, ConditionOperator.In, usernames));
+            userFilter.AddCondition(new ConditionExpression(ApplicationNameField, ConditionOperator.Equal, ApplicationName));
+            var users = CrmCommon.RetrieveByFilter(UserEntityName, userFilter, Connection, true);
 
-            var rf = new FilterExpression(LogicalOperator.And);
-            rf.AddCondition(new ConditionExpression(RoleNameField, ConditionOperator.In, roleNames));
-            rf.AddCondition(new ConditionExpression(ApplicationNameField, ConditionOperator.Equal, ApplicationName));
-            var roles = CrmCommon.RetrieveByFilter(EntityName, rf, Connection, true);
+            var roleFilter = new FilterExpression(LogicalOperator.And);
+            roleFilter.AddCondition(new ConditionExpression(RoleNameField, ConditionOperator.In, roleNames));
+            roleFilter.AddCondition(new ConditionExpression(ApplicationNameField, ConditionOperator.Equal, ApplicationName));
+            var roles = CrmCommon.RetrieveByFilter(EntityName, roleFilter, Connection, true);
             // Each matched user is linked to every matched role. Usernames or role names with no
             // record for this application are skipped without error.
             foreach (var user in users.Entities)
@@ -165,21 +165,17 @@ namespace Applications.Framework.Web.Providers
             // A role record without the name field yields a null entry in the array.
             return roles.Entities.Select(x => x.GetAttributeValue<string>(RoleNameField)).ToArray();
         }
-        private string GetUserList(Entity x)
-        {
-            return x.GetAttributeValue<string>(UserNameField);
-        }
         public override void RemoveUsersFromRoles(string[] usernames, string[] roleNames)
         {
-            var uf = new FilterExpression(LogicalOperator.And);
-            uf.AddCondition(new ConditionExpression(UserNameField, ConditionOperator.In, usernames));
-            uf.AddCondition(new ConditionExpression(ApplicationNameField, ConditionOperator.Equal, ApplicationName));
-            var users = CrmCommon.RetrieveByFilter(UserEntityName, uf, Connection, true);
+            var userFilter = new FilterExpression(LogicalOperator.And);
+            userFilter.AddCondition(new ConditionExpression(UserNameField, ConditionOperator.In, usernames));
+            userFilter.AddCondition(new ConditionExpression(ApplicationNameField, ConditionOperator.Equal, ApplicationName));
+            var users = CrmCommon.RetrieveByFilter(UserEntityName, userFilter, Connection, true);
 
-            var rf = new FilterExpression(LogicalOperator.And);
-            rf.AddCondition(new ConditionExpression(RoleNameField, ConditionOperator.In, roleNames));
-            rf.AddCondition(new ConditionExpression(ApplicationNameField, ConditionOperator.Equal, ApplicationName));
-            var roles = CrmCommon.RetrieveByFilter(EntityName, rf, Connection, true);
+            var roleFilter = new FilterExpression(LogicalOperator.And);
+            roleFilter.AddCondition(new ConditionExpression(RoleNameField, ConditionOperator.In, roleNames));
+            roleFilter.AddCondition(new ConditionExpression(ApplicationNameField, ConditionOperator.Equal, ApplicationName));
+            var roles = CrmCommon.RetrieveByFilter(EntityName, roleFilter, Connection, true);
             // This mirrors AddUsersToRoles: every matched user is unlinked from every matched
             // role.
             foreach (var user in users.Entities)
@@ -220,7 +216,7 @@ namespace Applications.Framework.Web.Providers
             var roles = RetrieveByName(EntityName, RoleNameField, roleName);
             return roles.Entities
                 .SelectMany(x => CrmCommon.RetrieveRelated(x, UserRelationshipName, UserEntityName, Connection).Entities)
-                .Select(GetUserList).Distinct().ToArray();
+                .Select(GetUserName).Distinct().ToArray();
         }
         public override string[] GetRolesForUser(string username)
         {
