@@ -55,7 +55,7 @@ namespace Applications.Framework.Web.Providers
                     CrmConnectionString = System.Web.Configuration.WebConfigurationManager.ConnectionStrings[connectionStringName].ConnectionString;
                 }
                 Connection = CrmConnection.Parse(CrmConnectionString);
-                Connection.ServiceConfigurationInstanceMode = Microsoft.Xrm.Client.ServiceConfigurationInstanceMode.PerInstance;
+                Connection.ServiceConfigurationInstanceMode = ServiceConfigurationInstanceMode.PerInstance;
             }
             catch (Exception ex)
             {
@@ -194,7 +194,7 @@ namespace Applications.Framework.Web.Providers
                 FilterExpression filter = new FilterExpression(LogicalOperator.And);
                 Entity entity = null;
 
-                // Checking dupliacate user.
+                // Checking duplicate user.
                 filter.AddCondition(new ConditionExpression(UserNameField, ConditionOperator.Equal, username));
                 filter.AddCondition(new ConditionExpression(ApplicationNameField, ConditionOperator.Equal, ApplicationName));
                 EntityCollection entities = CrmCommon.RetrieveByFilter(EntityName, filter, Connection, true);
@@ -390,7 +390,7 @@ namespace Applications.Framework.Web.Providers
                 //Check to be sure the password answer is valid.
                 if (entity.GetAttributeValue<string>(PasswordAnswerField)?.Equals(answer, StringComparison.InvariantCultureIgnoreCase) == true)
                 {
-                    //Generates a random newpasswprd of at least seven characters.
+                    //Generates a random new password of at least seven characters.
                     string newpassword = Membership.GeneratePassword(Math.Max(MinRequiredPasswordLength, 7), MinRequiredNonAlphanumericCharacters);
                     entity.SetAttributeValue<string>(PasswordField, newpassword);
                     entity.SetAttributeValue<DateTime>(LastActivityDateField, DateTime.Now);
